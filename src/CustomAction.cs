@@ -13,6 +13,7 @@ namespace SeldeVo
         const UInt32 DIGCF_PRESENT = 0x00000002;
         const UInt32 ERROR_NO_MORE_ITEMS = 259;
         const UInt32 ERROR_ELEMENT_NOT_FOUND = 1168;
+        const UInt32 ERROR_INSUFFICIENT_BUFFER = 122;
         static DEVPROPKEY DEVPKEY_Device_HardwareIds;
 
         [DllImport("setupapi.dll", SetLastError = true)]
@@ -70,12 +71,12 @@ namespace SeldeVo
                 while (true)
                 {
                     // Obtain info on next device
-                    SetupDiEnumDeviceInfo(hardwareDeviceInfo, deviceIndex, out deviceData);
-                    // The loop stops only when the last error is ERROR_NO_MORE_ITEMS. The return
-                    // value of the enumeration call is not consulted.
+                    bool found = SetupDiEnumDeviceInfo(hardwareDeviceInfo, deviceIndex, out deviceData);
+                    // The loop stops when the enumeration call fails, past the last device or
+                    // on any other error.
                     Int32 lastError = Marshal.GetLastWin32Error(); // check for error
 
-                    if (lastError == ERROR_NO_MORE_ITEMS)       // no more items to obtain
+                    if (!found || lastError == ERROR_NO_MORE_ITEMS)       // no more items to obtain
                         break;
 
                     string devHardwareId = GetStringPropertyForDevice(hardwareDeviceInfo, deviceData, DEVPKEY_Device_HardwareIds);
@@ -122,8 +123,8 @@ namespace SeldeVo
             UInt64 type64;
 
             IntPtr propertyBuffer = IntPtr.Zero;
-            // 512 bytes holds 256 UTF-16 characters. A longer value is cut to this size by the Min
-            // below.
+            // 512 bytes holds 256 UTF-16 characters. A longer value is read again into a buffer of
+            // its required size.
             uint propertyBufferSize = 512;
 
             try
@@ -131,7 +132,13 @@ namespace SeldeVo
                 propertyBuffer = Marshal.AllocHGlobal((int)propertyBufferSize);
 
                 // Obtain the information
-                SetupDiGetDevicePropertyW(info, ref devdata, ref key, out type64, propertyBuffer, propertyBufferSize, out requiredSize, 0);
+                if (!SetupDiGetDevicePropertyW(info, ref devdata, ref key, out type64, propertyBuffer, propertyBufferSize, out requiredSize, 0)
+                    && Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER)
+                {
+                    propertyBufferSize = requiredSize;
+                    propertyBuffer = Marshal.ReAllocHGlobal(propertyBuffer, (IntPtr)propertyBufferSize);
+                    SetupDiGetDevicePropertyW(info, ref devdata, ref key, out type64, propertyBuffer, propertyBufferSize, out requiredSize, 0);
+                }
                 uint copySize = Math.Min(requiredSize, propertyBufferSize);
                 byte[] desBuff = new byte[copySize];
                 Marshal.Copy(propertyBuffer, desBuff, 0, (int)copySize);

@@ -75,18 +75,10 @@ unsigned MsiCloseHandle(unsigned h)
     return ERROR_SUCCESS;
 }
 
-/* Writes one UTF-16 string to standard output as UTF-8. */
-static void print_utf8(const wchar *s)
+/* Writes one UTF-16 string to standard output. The action logs ASCII; other characters print as '?'. */
+static void print_ascii(const wchar *s)
 {
-    for (size_t i = 0; s && s[i]; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) putchar(c);
-        else if (c < 0x800) printf("%c%c", 0xC0 | c >> 6, 0x80 | (c & 0x3F));
-        else if (c < 0x10000) printf("%c%c%c", 0xE0 | c >> 12, 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
-        else printf("%c%c%c%c", 0xF0 | c >> 18, 0x80 | (c >> 12 & 0x3F), 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
-    }
+    for (size_t i = 0; s && s[i]; i++) putchar(s[i] < 0x80 ? s[i] : '?');
 }
 
 int MsiProcessMessage(unsigned session, unsigned type, unsigned h)
@@ -94,7 +86,7 @@ int MsiProcessMessage(unsigned session, unsigned type, unsigned h)
     record *r = find_record(h);
     if (!r) return -1;
     if ((type & 0xFF000000) == INSTALLMESSAGE_INFO) {
-        print_utf8(r->fields[0]);
+        print_ascii(r->fields[0]);
         putchar('\n');
         fflush(stdout);
     }

@@ -9,6 +9,7 @@
 #include <stdlib.h>
 #include <string.h>
 
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
 #define ERROR_ELEMENT_NOT_FOUND 1168
@@ -22,6 +23,10 @@ typedef struct { char *dir; struct dirent **entries; int count; } device_list;
 static const devpropkey hardware_ids = {
     { 0xa45c254e, 0xdf1c, 0x4efd, { 0x80, 0x20, 0x67, 0xd1, 0x46, 0xa8, 0x50, 0xe0 } }, 3 };
 
+/* An unreadable device folder fails the class-devices call and each call on its handle. */
+#define INVALID_HANDLE_VALUE ((device_list *)-1)
+static int invalid(device_list *list) { return list == INVALID_HANDLE_VALUE && (errno = ERROR_INVALID_HANDLE); }
+
 static int not_dot(const struct dirent *e) { return e->d_name[0] != '.'; }
 
 void *SetupDiGetClassDevsW(const guid *classGuid, const uint16_t *enumerator, void *parent, uint32_t flags)
@@ -30,13 +35,18 @@ void *SetupDiGetClassDevsW(const guid *classGuid, const uint16_t *enumerator, vo
     device_list *list = calloc(1, sizeof(device_list));
     list->dir = strdup(dir ? dir : "/sys/bus/usb/devices");
     list->count = scandir(list->dir, &list->entries, not_dot, alphasort);
-    if (list->count < 0) list->count = 0;
+    if (list->count < 0) {
+        free(list->dir);
+        free(list);
+        return INVALID_HANDLE_VALUE;
+    }
     errno = 0;
     return list;
 }
 
 int SetupDiDestroyDeviceInfoList(device_list *list)
 {
+    if (invalid(list)) return 0;
     for (int i = 0; i < list->count; i++) free(list->entries[i]);
     free(list->entries);
     free(list->dir);
@@ -47,6 +57,7 @@ int SetupDiDestroyDeviceInfoList(device_list *list)
 
 int SetupDiEnumDeviceInfo(device_list *list, uint32_t index, sp_devinfo_data *data)
 {
+    if (invalid(list)) return 0;
     if (index >= (uint32_t)list->count) {
         errno = ERROR_NO_MORE_ITEMS;
         return 0;
@@ -77,6 +88,7 @@ int SetupDiGetDevicePropertyW(device_list *list, const sp_devinfo_data *data, co
 {
     char vendor[16], product[16], revision[16], ids[128];
     *requiredSize = 0;
+    if (invalid(list)) return 0;
     if (memcmp(key, &hardware_ids, sizeof(devpropkey)) || data->devInst >= (uint32_t)list->count
         || !read_attribute(list, data->devInst, "idVendor", vendor, sizeof vendor)
         || !read_attribute(list, data->devInst, "idProduct", product, sizeof product)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Deployment.WindowsInstaller;
 using Xunit;
 
@@ -10,7 +11,7 @@ namespace SeldeVo
         /// <summary>
         /// Lays out a device folder as sysfs does, names it in USB_DEVICES_DIR and runs the action
         /// with the given session handle. Each device is { entry, idVendor, idProduct, bcdDevice };
-        /// an entry with no idVendor is an interface.
+        /// an entry with no idVendor is an interface; no device makes no folder.
         /// </summary>
         static string RunOver(int sessionHandle, params string[][] devices)
         {
@@ -30,13 +31,16 @@ namespace SeldeVo
             {
                 using (Session session = Session.FromHandle((IntPtr)sessionHandle, false))
                 {
-                    Assert.Equal(ActionResult.Success, CustomAction.IsDeviceConnected(session));
+                    Task<ActionResult> run = Task.Run(() => CustomAction.IsDeviceConnected(session));
+                    Assert.True(run.Wait(10000));
+                    Assert.Equal(ActionResult.Success, run.Result);
                     return session["CANINSTALL"];
                 }
             }
             finally
             {
-                Directory.Delete(dir, true);
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
             }
         }
 
@@ -54,6 +58,12 @@ namespace SeldeVo
             Assert.Equal("", RunOver(12,
                 new[] { "1-1", "046d", "c077", "7200" },
                 new[] { "1-1:1.0" }));
+        }
+
+        [Fact]
+        public void UnreadableDeviceListEndsTheAction()
+        {
+            Assert.Equal("", RunOver(13));
         }
     }
 }
